@@ -28,10 +28,10 @@ namespace Google.Apis.Calendar.v3
         {
             internal string CalendarId, EventId;
             internal Event Body;
-            private string File_ => Path.Combine(Environment.GetEnvironmentVariable("CALENDAR_STUB_DIR"), CalendarId + ".json");
+            private string JsonFile => Path.Combine(Environment.GetEnvironmentVariable("CALENDAR_STUB_DIR"), CalendarId + ".json");
             protected Exception NotFound(string what) => new GoogleApiException("calendar", "Not Found: " + what) { HttpStatusCode = HttpStatusCode.NotFound };
-            protected List<Event> Load() => File.Exists(File_) ? JsonConvert.DeserializeObject<List<Event>>(File.ReadAllText(File_)) : throw NotFound(CalendarId);
-            protected void Save(List<Event> events) => File.WriteAllText(File_, JsonConvert.SerializeObject(events));
+            protected List<Event> Load() => File.Exists(JsonFile) ? JsonConvert.DeserializeObject<List<Event>>(File.ReadAllText(JsonFile)) : throw NotFound(CalendarId);
+            protected void Save(List<Event> events) => File.WriteAllText(JsonFile, JsonConvert.SerializeObject(events));
         }
 
         public class ListRequest : Request
