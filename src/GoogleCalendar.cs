@@ -28,7 +28,7 @@ namespace GoogleCalendar
                 {
                     if (WithInstance)
                     {
-                        Tag = ByDay[i].ToString();
+                        Tag = ByDay[i].ToString().TrimStart('-');
                         Tag = Tag.Replace("1", "");
                         Tag = Tag.Replace("2", "");
                         Tag = Tag.Replace("3", "");
@@ -211,6 +211,7 @@ namespace GoogleCalendar
                 WriteErrorLog(ex.Message + "_" + ex.StackTrace);
                 functionReturnValue = false;
             }
+            finally { sqlConnection?.Close(); }
 
             return functionReturnValue;
         }
@@ -263,6 +264,7 @@ namespace GoogleCalendar
                 Interaction.MsgBox(ex.Message + "\r\n" + ex.StackTrace, Constants.vbOKOnly);
                 WriteErrorLog(ex.Message + "_" + ex.StackTrace);
             }
+            finally { sqlConnection?.Close(); }
         }
 
         private string GetValueFromTable_MySQL(string Table, string Field, string Filter, string MySQL_DB)

@@ -44,10 +44,10 @@ public class SyncTests
         string Kalender = "[{Id:'e1',Summary:'Termin',Start:{DateTime:'" + Tag + "T10:00:00'},End:{DateTime:'" + Tag + "T11:00:00'}},"
             + "{Id:'e2',Start:{Date:'" + Tag + "'},End:{Date:'" + Tag + "'}},"
             + "{Id:'e3',Start:{DateTime:'2026-01-05'},End:{DateTime:'2026-01-05'},Recurrence:['RRULE:FREQ=WEEKLY;INTERVAL=2;BYDAY=MO,WE;COUNT=10']},"
-            + "{Id:'e4',Start:{DateTime:'2026-01-13'},End:{DateTime:'2026-01-13'},Recurrence:['RRULE:FREQ=MONTHLY;BYDAY=2TU;UNTIL=20271231T000000Z']}]";
+            + "{Id:'e4',Start:{DateTime:'2026-01-13'},End:{DateTime:'2026-01-13'},Recurrence:['RRULE:FREQ=MONTHLY;BYDAY=-1FR;UNTIL=20271231T000000Z']}]";
         const string Termine = "SELECT GROUP_CONCAT(CONCAT_WS('|', GoogleID, Betreff, Beginn, Ende, Serie, Intervall, Wochentage, Instanz, Anzahl, SerienEnde) ORDER BY Nr) FROM termine";
         string Zeilen = "e1|Termin|" + Tag + " 10:00:00|" + Tag + " 11:00:00|1,e2|" + Tag + " 00:00:00|" + Tag + " 00:00:00|1,"
-            + "e3|2026-01-05 00:00:00|2026-01-05 00:00:00|WEEKLY|2|10|10,e4|2026-01-13 00:00:00|2026-01-13 00:00:00|MONTHLY|1|4|2|2027-12-31 00:00:00";
+            + "e3|2026-01-05 00:00:00|2026-01-05 00:00:00|WEEKLY|2|10|10,e4|2026-01-13 00:00:00|2026-01-13 00:00:00|MONTHLY|1|32|-1|2027-12-31 00:00:00";
         Sync(Kalender);
         Assert.Equal(Zeilen, Sql(Termine));
         File.WriteAllText(Datei, Kalender.Replace("Termin", "Neu"));
