@@ -87,11 +87,11 @@ namespace GoogleCalendar
         private void GetEvents_MySql(int MitNr, string Cal_ID, DateTime DtEnd, DateTime DtStart)
         {
             mSkipGoogleAccount = false;
+            var sqlConnection = new MySqlConnection(mConnectionString);
             try
             {
                 var request = mCalendarService.Events.List(Cal_ID);
                 request.TimeMin = DtStart;
-                var sqlConnection = new MySqlConnection(mConnectionString);
                 sqlConnection.Open();
                 foreach (Event ev in request.Execute().Items)
                 {
@@ -119,20 +119,20 @@ namespace GoogleCalendar
                         comm.ExecuteNonQuery();
                     }
                 }
-                sqlConnection.Close();
             }
             catch (Exception ex)
             {
                 WriteErrorLog(ex.Message + "_" + ex.StackTrace);
                 mSkipGoogleAccount = true;
             }
+            finally { sqlConnection.Close(); }
         }
 
         private void AddEventFromPN_Calendar_MySql(int MitNr, string Cal_ID, DateTime DtEnd)
         {
+            var sqlConnection = new MySqlConnection(mConnectionString);
             try
             {
-                var sqlConnection = new MySqlConnection(mConnectionString);
                 var comm = new MySqlCommand("SELECT Nr, Betreff, Beginn, Ende FROM termine WHERE MitNr = @MitNr AND IFNULL(GoogleID, '') = '' AND Geloescht = 0 AND Beginn >= @DtEnd", sqlConnection);
                 comm.Parameters.AddWithValue("@MitNr", MitNr);
                 comm.Parameters.AddWithValue("@DtEnd", DtEnd);
@@ -148,20 +148,20 @@ namespace GoogleCalendar
                     comm.Parameters.AddWithValue("@Nr", dr["Nr"]);
                     comm.ExecuteNonQuery();
                 }
-                sqlConnection.Close();
             }
             catch (Exception ex)
             {
                 WriteErrorLog(ex.Message + "_" + ex.StackTrace);
                 mSkipGoogleAccount = true;
             }
+            finally { sqlConnection.Close(); }
         }
 
         private void DeleteEventFromPN_Calendar_MySql(int MitNr, string Cal_ID, DateTime DtEnd)
         {
+            var sqlConnection = new MySqlConnection(mConnectionString);
             try
             {
-                var sqlConnection = new MySqlConnection(mConnectionString);
                 var comm = new MySqlCommand("SELECT GoogleID FROM termine WHERE MitNr = @MitNr AND Geloescht = 1 AND GoogleID <> ''", sqlConnection);
                 comm.Parameters.AddWithValue("@MitNr", MitNr);
                 var dt = new DataTable();
@@ -182,36 +182,36 @@ namespace GoogleCalendar
                 sqlConnection.Open();
                 comm.CommandText = "DELETE FROM termine WHERE MitNr = @MitNr AND Geloescht = 1 AND GoogleID <> ''";
                 comm.ExecuteNonQuery();
-                sqlConnection.Close();
             }
             catch (Exception ex)
             {
                 WriteErrorLog(ex.Message + "_" + ex.StackTrace);
                 mSkipGoogleAccount = true;
             }
+            finally { sqlConnection.Close(); }
         }
 
         private void DeleteLonleyPN_Calendar_MySQL(int MitNr, string Cal_ID, DateTime DtEnd)
         {
+            var sqlConnection = new MySqlConnection(mConnectionString);
             try
             {
                 var request = mCalendarService.Events.List(Cal_ID);
                 request.TimeMin = DtEnd;
                 string GoogleIDs = string.Join(",", request.Execute().Items.Select(ev => ev.Id));
-                var sqlConnection = new MySqlConnection(mConnectionString);
                 sqlConnection.Open();
                 var comm = new MySqlCommand("DELETE FROM termine WHERE MitNr = @MitNr AND Geloescht = 0 AND GoogleID <> '' AND Beginn >= @DtEnd AND FIND_IN_SET(GoogleID, @GoogleIDs) = 0", sqlConnection);
                 comm.Parameters.AddWithValue("@MitNr", MitNr);
                 comm.Parameters.AddWithValue("@DtEnd", DtEnd);
                 comm.Parameters.AddWithValue("@GoogleIDs", GoogleIDs);
                 mMsg = Conversions.ToString(comm.ExecuteNonQuery()) + " in Google gelöschte Termine entfernt";
-                sqlConnection.Close();
             }
             catch (Exception ex)
             {
                 WriteErrorLog(ex.Message + "_" + ex.StackTrace);
                 mSkipGoogleAccount = true;
             }
+            finally { sqlConnection.Close(); }
         }
     }
 }
