@@ -26,7 +26,7 @@ namespace GoogleCalendar
         private string MySqlServer, MySqlUser, MySqlPW, MySqlAdressen, mRefreshToken, mCal_ID;
         private int mMitNr;
         private List<string> mScopes = new List<string>();
-        private UserCredential mOAUth2Credential;
+        private UserCredential mOAuth2Credential;
         private bool mSkipGoogleAccount;
 
         public GoogleCalendar()
@@ -40,7 +40,7 @@ namespace GoogleCalendar
 
         private string mConnectionString => "server=" + MySqlServer + ";uid=" + MySqlUser + ";pwd=" + MySqlPW + ";database=" + MySqlAdressen;
 
-        private CalendarService mCalendarService => new CalendarService(new BaseClientService.Initializer() { HttpClientInitializer = mOAUth2Credential });
+        private CalendarService mCalendarService => new CalendarService(new BaseClientService.Initializer() { HttpClientInitializer = mOAuth2Credential });
 
         private string mMsg { set { Label1.Text = value; Label1.Refresh(); } }
 
@@ -63,7 +63,7 @@ namespace GoogleCalendar
             }
         }
 
-        private async Task GetGredentials()
+        private async Task GetCredentials()
         {
             try
             {
@@ -75,7 +75,7 @@ namespace GoogleCalendar
                 });
                 var credential = new UserCredential(flow, mCal_ID, new TokenResponse() { RefreshToken = mRefreshToken });
                 await credential.RefreshTokenAsync(CancellationToken.None).ConfigureAwait(false);
-                mOAUth2Credential = credential;
+                mOAuth2Credential = credential;
                 SetRefreshToken_MySQL(mMitNr, credential.Token.RefreshToken);
             }
             catch (Exception ex)
@@ -191,7 +191,7 @@ namespace GoogleCalendar
             finally { sqlConnection.Close(); }
         }
 
-        private void DeleteLonleyPN_Calendar_MySQL(int MitNr, string Cal_ID, DateTime DtEnd)
+        private void DeleteLonelyPN_Calendar_MySQL(int MitNr, string Cal_ID, DateTime DtEnd)
         {
             var sqlConnection = new MySqlConnection(mConnectionString);
             try

@@ -239,9 +239,9 @@ namespace GoogleCalendar
                         mCal_ID = dr["GoogleCalEmail"].ToString();
                         mMitNr = Conversions.ToInteger(dr["Nr"]);
                         mScopes.Add(CalendarService.Scope.Calendar);
-                        mOAUth2Credential = null;
-                        GetGredentials().Wait();
-                        if (mOAUth2Credential is object)
+                        mOAuth2Credential = null;
+                        GetCredentials().Wait();
+                        if (mOAuth2Credential is object)
                         {
                             DateTime DtEnd = DateAndTime.Now;
                             DateTime DtStart = DateAndTime.Now.AddDays(-1);
@@ -252,7 +252,7 @@ namespace GoogleCalendar
                             if (mSkipGoogleAccount == false)
                                 DeleteEventFromPN_Calendar_MySql(mMitNr, mCal_ID, DtEnd);
                             if (mSkipGoogleAccount == false)
-                                DeleteLonleyPN_Calendar_MySQL(mMitNr, mCal_ID, DtEnd);
+                                DeleteLonelyPN_Calendar_MySQL(mMitNr, mCal_ID, DtEnd);
                         }
                     }
                 }
