@@ -4,7 +4,7 @@ using System.Reflection;
 using MySql.Data.MySqlClient;
 using Xunit;
 
-// Each test fills MariaDB and the calendar stand-in, then runs the given loop GetRefreshToken_MySQL.
+// Each test fills MariaDB and the calendar stand-in, then runs the sync loop GetRefreshToken_MySQL.
 public class SyncTests
 {
     static readonly string Datei = Path.Combine(Environment.GetEnvironmentVariable("CALENDAR_STUB_DIR"), "a@x.json");
