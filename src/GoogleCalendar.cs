@@ -23,12 +23,11 @@ namespace GoogleCalendar
 
             if (ByDay is object)
             {
-                var loopTo = Conversions.ToInteger(ByDay.Length - 1);
-                for (int i = 0, loopTo1 = loopTo; i <= loopTo1; i++)
+                for (int i = 0; i < ByDay.Length; i++)
                 {
                     if (WithInstance)
                     {
-                        Tag = ByDay[i].ToString().TrimStart('-');
+                        Tag = ByDay[i].TrimStart('-');
                         Tag = Tag.Replace("1", "");
                         Tag = Tag.Replace("2", "");
                         Tag = Tag.Replace("3", "");
@@ -42,7 +41,7 @@ namespace GoogleCalendar
                     }
                     else
                     {
-                        Tag = ByDay[i].ToString();
+                        Tag = ByDay[i];
                     }
 
                     switch (Tag ?? "")
@@ -99,11 +98,10 @@ namespace GoogleCalendar
         {
             try
             {
-                string[] strings = Arr[0].ToString().Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-                var loopTo = Conversions.ToInteger(strings.Length - 1);
-                for (int i = 0, loopTo1 = loopTo; i <= loopTo1; i++)
+                string[] strings = Arr[0].Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < strings.Length; i++)
                 {
-                    if (strings[i].ToString().StartsWith(Key))
+                    if (strings[i].StartsWith(Key))
                         return i;
                 }
             }
@@ -117,8 +115,8 @@ namespace GoogleCalendar
 
         private string Recurrence_GetValue(List<string> Arr, int index)
         {
-            string[] strings = Arr[0].ToString().Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-            return strings[index].ToString().Substring((Conversions.ToInteger(strings[index].ToString().IndexOf("=")) + 1));
+            string[] strings = Arr[0].Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+            return strings[index].Substring(strings[index].IndexOf("=") + 1);
         }
 
         private string getTempDirectory()
