@@ -97,7 +97,7 @@ namespace GoogleCalendar
                 {
                     mMsg = "Übernehme Termin aus Google: " + ev.Summary;
                     var Arr = ev.Recurrence is object ? new List<string>(ev.Recurrence) : null;
-                    string Wert(string Key) => Recurrence_HasValue(Arr, Key) < 0 ? null : Recurrence_GetValue(Arr, Recurrence_HasValue(Arr, Key));
+                    string Wert(string Key) => Recurrence_IndexOf(Arr, Key) < 0 ? null : Recurrence_GetValue(Arr, Recurrence_IndexOf(Arr, Key));
                     string ByDay = Wert("BYDAY");
                     bool MitInstanz = Wert("RRULE:FREQ") == "MONTHLY" || Wert("RRULE:FREQ") == "YEARLY";
                     string Felder = "Betreff = @Betreff, Beginn = @Beginn, Ende = @Ende, Serie = @Serie, Intervall = @Intervall, Wochentage = @Wochentage, Instanz = @Instanz, Anzahl = @Anzahl, SerienEnde = @SerienEnde";

@@ -94,7 +94,7 @@ namespace GoogleCalendar
             return weekMask;
         }
 
-        private int Recurrence_HasValue(List<string> Arr, string Key)
+        private int Recurrence_IndexOf(List<string> Arr, string Key)
         {
             try
             {
