@@ -27,6 +27,7 @@ namespace GoogleCalendar
         private int mMitNr;
         private List<string> mScopes = new List<string>();
         private UserCredential mOAuth2Credential;
+        private CalendarService mCalendarService;
         private bool mSkipGoogleAccount;
 
         public GoogleCalendar()
@@ -39,8 +40,6 @@ namespace GoogleCalendar
         }
 
         private string mConnectionString => "server=" + MySqlServer + ";uid=" + MySqlUser + ";pwd=" + MySqlPW + ";database=" + MySqlAdressen;
-
-        private CalendarService mCalendarService => new CalendarService(new BaseClientService.Initializer() { HttpClientInitializer = mOAuth2Credential });
 
         private string mMsg { set { Label1.Text = value; Label1.Refresh(); } }
 
@@ -76,6 +75,7 @@ namespace GoogleCalendar
                 var credential = new UserCredential(flow, mCal_ID, new TokenResponse() { RefreshToken = mRefreshToken });
                 await credential.RefreshTokenAsync(CancellationToken.None).ConfigureAwait(false);
                 mOAuth2Credential = credential;
+                mCalendarService = new CalendarService(new BaseClientService.Initializer() { HttpClientInitializer = credential });
                 SetRefreshToken_MySQL(mMitNr, credential.Token.RefreshToken);
             }
             catch (Exception ex)
