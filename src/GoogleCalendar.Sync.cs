@@ -99,7 +99,8 @@ namespace GoogleCalendar
                     var Arr = ev.Recurrence is object ? new List<string>(ev.Recurrence) : null;
                     string Wert(string Key) => Recurrence_IndexOf(Arr, Key) < 0 ? null : Recurrence_GetValue(Arr, Recurrence_IndexOf(Arr, Key));
                     string ByDay = Wert("BYDAY");
-                    bool MitInstanz = Wert("RRULE:FREQ") == "MONTHLY" || Wert("RRULE:FREQ") == "YEARLY";
+                    string Serie = Wert("RRULE:FREQ");
+                    bool MitInstanz = Serie == "MONTHLY" || Serie == "YEARLY";
                     string Felder = "Betreff = @Betreff, Beginn = @Beginn, Ende = @Ende, Serie = @Serie, Intervall = @Intervall, Wochentage = @Wochentage, Instanz = @Instanz, Anzahl = @Anzahl, SerienEnde = @SerienEnde";
                     var comm = new MySqlCommand("UPDATE termine SET " + Felder + " WHERE MitNr = @MitNr AND GoogleID = @GoogleID", sqlConnection);
                     comm.Parameters.AddWithValue("@MitNr", MitNr);
@@ -107,7 +108,7 @@ namespace GoogleCalendar
                     comm.Parameters.AddWithValue("@Betreff", ev.Summary);
                     comm.Parameters.AddWithValue("@Beginn", ev.Start.DateTime ?? Conversions.ToDate(ev.Start.Date));
                     comm.Parameters.AddWithValue("@Ende", ev.End.DateTime ?? Conversions.ToDate(ev.End.Date));
-                    comm.Parameters.AddWithValue("@Serie", Wert("RRULE:FREQ"));
+                    comm.Parameters.AddWithValue("@Serie", Serie);
                     comm.Parameters.AddWithValue("@Intervall", Wert("INTERVAL") ?? "1");
                     comm.Parameters.AddWithValue("@Wochentage", ByDay is object ? ConvertByDayToDayOfWeekMask(ByDay.Split(','), MitInstanz) : (object)null);
                     comm.Parameters.AddWithValue("@Instanz", MitInstanz && ByDay is object ? (int)Conversion.Val(ByDay) : (object)null);
